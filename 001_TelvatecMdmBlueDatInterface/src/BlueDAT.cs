@@ -47,7 +47,7 @@ namespace Telvatec.Mdm.BlueDatInterface
             _blueDatPlugin.LoadPlugin();
             // First() throws if the plugin exposes no receivers. A receiver of another type
             // becomes null here and fails at the event subscriptions below.
-            _blueDatReceiver = _blueDatPlugin.Receivers.Values.First() as BlueDatReceiver;
+            _blueDatReceiver = _blueDatPlugin.Inputs.Values.First() as BlueDatReceiver;
 
             _blueDatPlugin.LoadPlugin();
 
@@ -256,7 +256,7 @@ namespace Telvatec.Mdm.BlueDatInterface
                 if (bDev != null)
                 {
                     b = false;
-                    if (bDev.State != BleDeviceStateEnum.Offline)
+                    if (bDev.State != BleDeviceStateEnum.DISCONNECTED)
                     {
                         // The 0..3 check above keeps led within the values cast to responseMode
                         // here.
@@ -301,7 +301,7 @@ namespace Telvatec.Mdm.BlueDatInterface
                 if (bDev != null)
                 {
                     b = false;
-                    if (bDev.State != BleDeviceStateEnum.Offline)
+                    if (bDev.State != BleDeviceStateEnum.DISCONNECTED)
                     {
                         EventResponseData.responseMode mode = (EventResponseData.responseMode)led;
 
@@ -338,11 +338,11 @@ namespace Telvatec.Mdm.BlueDatInterface
                 if (bDev != null)
                 {
                     b = false;
-                    if (bDev.State != BleDeviceStateEnum.Offline)
+                    if (bDev.State != BleDeviceStateEnum.DISCONNECTED)
                     {
-                        // Shutdown reuses the response path with the OSD mode, so no led value
+                        // Shutdown reuses the response path with the Shutdown mode, so no led value
                         // applies.
-                        _blueDatReceiver.ResponseData(new EventResponseData(_blueDatReceiver.Id, serialNumber, EventResponseData.responseMode.OSD, true));
+                        _blueDatReceiver.ResponseData(new EventResponseData(_blueDatReceiver.Id, serialNumber, EventResponseData.responseMode.Shutdown, true));
                     }
                     else
                     {
@@ -378,7 +378,7 @@ namespace Telvatec.Mdm.BlueDatInterface
                     // Otherwise a plain Exception is thrown, not a BlueDATException.
                     if (bDev.SwitchOffTime.Handle > 0)
                     {
-                        if (bDev.State != BleDeviceStateEnum.Offline)
+                        if (bDev.State != BleDeviceStateEnum.DISCONNECTED)
                         {
                             // The caller passes seconds and the device value is written in
                             // milliseconds, so 30 becomes "30000".

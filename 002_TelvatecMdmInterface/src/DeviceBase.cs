@@ -9,7 +9,7 @@ namespace Telvatec.Mdm.Interface
     /// Base for all devices: adds the owning input, the device-specific parameters and the
     /// connection state to the serialized fields.
     /// </summary>
-    public abstract class DeviceBase : DeviceWcfBase, IDeviceBase
+    public abstract partial class DeviceBase : DeviceWcfBase, IDeviceBase
     {
         static private Logger _logger = LogManager.GetLogger();
 
@@ -64,7 +64,13 @@ namespace Telvatec.Mdm.Interface
                 SerialNumber = serialNumber;
                 InputBase = input;
 
-                parameterList = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase);
+                // Standard parameters of every device.
+                parameterList = new Dictionary<string, string[]>(StringComparer.OrdinalIgnoreCase)
+                {
+                    {"name", new String[]{ Name } },
+                    {"hasError", new String[]{ _hasError.ToString() } },
+                    { "Id", new string[]{InputBase.Id} }
+                };
             }
             else
             {

@@ -385,7 +385,7 @@ namespace Telvatec.Mdm.Plugins
             // and false is returned when nothing matches.
             if (values.Length > 0)
             {
-                foreach (Interface.Parameter par in CharacteristicList)
+                foreach (Characteristic par in CharacteristicList)
                 {
                     if (par.Name.Equals(parameter, System.StringComparison.OrdinalIgnoreCase))
                     {
@@ -598,13 +598,13 @@ namespace Telvatec.Mdm.Plugins
         public override void ShutDown()
         {
             _logger.Trace("BlueDatDevice ShutDown()");
-            SendRequest(Telvatec.Mdm.Interface.EventResponseData.responseMode.SHUTDOWN);
+            SendRequest(Telvatec.Mdm.Interface.EventResponseData.responseMode.Shutdown);
         }
 
         protected override void RequestMeasurement()
         {
             _logger.Trace("BlueDatDevice RequestMeasurement");
-            SendRequest(Telvatec.Mdm.Interface.EventResponseData.responseMode.VALUE);
+            SendRequest(Telvatec.Mdm.Interface.EventResponseData.responseMode.None);
         }
 
         private void SendRequest(Telvatec.Mdm.Interface.EventResponseData.responseMode mode)

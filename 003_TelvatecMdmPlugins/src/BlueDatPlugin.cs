@@ -49,7 +49,7 @@ namespace Telvatec.Mdm.Plugins
         /// Returns the live dictionary, not a copy, so callers see and can change the plugin's own
         /// inputs.
         /// </summary>
-        public IDictionary<string, IInputBase> Receivers
+        public IDictionary<string, IInputBase> Inputs
         {
             get
             {
@@ -108,6 +108,12 @@ namespace Telvatec.Mdm.Plugins
         {
             _logger.Trace("BlueDatPlugin SavePluginSettings");
             SaveReceivers();
+        }
+
+        public void LoadPluginSettings()
+        {
+            _logger.Trace("BlueDatPlugin LoadPluginSettings");
+            LoadReceivers();
         }
 
         /// <summary>

@@ -196,7 +196,7 @@ namespace Telvatec.Mdm.Plugins
             // active, and the plugin is not run as an external DLL.
             if (StoredDevices.Count == 0 && IsActive && !plugin.RunAsExternalDll)
             {
-                ParentPlugin.Receivers.Remove(Id);
+                ParentPlugin.Inputs.Remove(Id);
                 plugin.UpdateInputs();
                 ShutDownInput();
             }
@@ -699,11 +699,11 @@ namespace Telvatec.Mdm.Plugins
                                 //look if device contains Request Service UID
                                 if (BlueDatHelper.ContainsSqeuence(e.Data, _requestService))
                                 {
-                                    _newDeviceCatagory = DeviceCatagoryEnum.RECEIVER;
+                                    _newDeviceCatagory = DeviceCatagoryEnum.RequestDevice;
                                 }
                                 else
                                 {
-                                    _newDeviceCatagory = DeviceCatagoryEnum.TRANSMITTER;
+                                    _newDeviceCatagory = DeviceCatagoryEnum.MeasurementDevice;
                                 }
 
                                 _connectTimeoutTimer.Enabled = true;
@@ -1110,7 +1110,7 @@ namespace Telvatec.Mdm.Plugins
                     string newDeviceAdress = BlueDatHelper.ByteArrayToHexString(_connectingDeviceAdress);
                     IBluetoothDevice tempDevice;
 
-                    if (_newDeviceCatagory == DeviceCatagoryEnum.RECEIVER)
+                    if (_newDeviceCatagory == DeviceCatagoryEnum.RequestDevice)
                         tempDevice = new BlueDatRequestDevice(_connectingDeviceAdress, newDeviceAdress, "", this);
                     else
                         tempDevice = new BlueDatMeasurementDevice(_connectingDeviceAdress, newDeviceAdress, "", this);
@@ -1173,6 +1173,20 @@ namespace Telvatec.Mdm.Plugins
         public void BgApiEvent_SystemProtocolError(object sender, BgApi.ble_msg_system_protocol_error_evt_t e)
         {
             _logger.Error("BgApiEvent_SystemProtocolError. Reason: {0})", e.reason);
+        }
+
+        /// <summary>
+        /// Sends the text to the UART of every stored measurement device that is connected.
+        /// </summary>
+        public override void SendManualInput(string parameter)
+        {
+            _logger.Trace("BlueDatReceiver SendManualInput. Parameter: ( Text: {0})", parameter);
+
+            foreach (var device in StoredDevices.Values.OfType<BlueDatMeasurementDevice>())
+            {
+                if (device.ConnectionHandle >= 0)
+                    WriteTXBuffer(device, parameter);
+            }
         }
 
         private void WriteTXBuffer(BlueDatMeasurementDevice device, string strToSend)
