@@ -10,7 +10,6 @@ file=$(readlink -f "${1:-$here/transmitters.example.txt}")
 name=${2:-usb-Bluegiga_Low_Energy_Dongle_1-if00}
 sim=$here/BgApiDongleSimulator/bin/Debug/net48/BgApiDongleSimulator.exe
 
-[ -f "$here/bin/libmodemlines.so" ] || { mkdir -p "$here/bin"; gcc -shared -fPIC -O2 -o "$here/bin/libmodemlines.so" "$here/modemlines.c" -ldl; }
 [ -f "$sim" ] || dotnet build "$here/BgApiDongleSimulator/BgApiDongleSimulator.csproj" -v q >&2
 
 mode=

@@ -537,7 +537,8 @@ namespace Telvatec.Mdm.BlueDatInterface
                     try
                     {
                         string[] s = bDev.GetParameter(parameter);
-                        temp = s[0];
+                        // A characteristic's entry holds {handle, value}.
+                        temp = bDev.CharacteristicList.Any(c => c.Name.Equals(parameter, StringComparison.OrdinalIgnoreCase)) ? s[1] : s[0];
                     }
                     catch (Exception)
                     {

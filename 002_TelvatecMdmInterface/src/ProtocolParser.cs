@@ -188,6 +188,7 @@ namespace Telvatec.Mdm.Interface
                     }
                     //find all relevant packages and parse values in them
                     var regex = _currentProtocol.PackageRegex;
+                    var removed = 0;
                     // Each NextMatch continues over the buffer as it was at the first match, so
                     // removing text inside the loop does not change which packages are found here.
                     for (Match package = Regex.Match(_buffer, regex); package.Success; package = package.NextMatch())
@@ -202,9 +203,10 @@ namespace Telvatec.Mdm.Interface
                         {
                             ParseValues(package.Value);
                         }
-                        // The removal index comes from the original buffer. After the first
-                        // removal, later packages sit at shifted positions in the changed buffer.
-                        _buffer = _buffer.Remove(package.Index, package.Value.Length);
+                        // The match index is in the original buffer; the packages removed before
+                        // this one have shifted it to the left.
+                        _buffer = _buffer.Remove(package.Index - removed, package.Value.Length);
+                        removed += package.Value.Length;
                     }
                     // Leftover text restarts the timeout, so a partial package is discarded if no
                     // more data follows in time.

@@ -134,6 +134,10 @@ namespace Telvatec.Mdm.Plugins
         {
             _logger.Trace("Characteristic SetValueInDevice. Parameter: ( Value: {0})", value);
 
+            // DeviceBase.SetParameter has stored the requested value under Name; the entry keeps
+            // {handle, value} and takes the new value only once the device has it.
+            _parameterList[Name] = new string[] { _handle.ToString(), _value };
+
             // Check if Device is connected
             if (_bluetoothDevice.State != BleDeviceStateEnum.DISCONNECTED)
             {
