@@ -608,6 +608,7 @@ namespace Telvatec.Mdm.Plugins
                         }
 
                         //Check connection:
+                        progApp.IsPacketMode = BlueDatReceiver.IsReceiverPacketMode(receiver.FriendlyName);
                         if (progApp.Open(receiver))
                         {
                             //Read Adress:

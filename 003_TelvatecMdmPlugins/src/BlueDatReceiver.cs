@@ -325,7 +325,7 @@ namespace Telvatec.Mdm.Plugins
         /// A friendly name containing "Bluegiga" (in any case) selects UART mode; every other name
         /// selects packet mode. This must be set before Open.
         /// </summary>
-        private bool IsReceiverPacketMode(string friendlyName)
+        internal static bool IsReceiverPacketMode(string friendlyName)
         {
             if (friendlyName.IndexOf("Bluegiga", StringComparison.OrdinalIgnoreCase) >= 0)
                 return false; //dongle is in UART-Mode

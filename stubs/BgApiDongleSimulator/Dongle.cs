@@ -355,8 +355,8 @@ namespace BgApiDongleSimulator
         #region Terminal side
 
         /// <summary>
-        /// value ADDR [TEXT]: measure (and send) on the transmitter, \r and \n in TEXT standing for
-        /// CR and LF; press ADDR: press a request
+        /// value ADDR [TEXT]: the transmitter measures and sends its value, or TEXT once (\r and \n
+        /// in it stand for CR and LF); press ADDR: press a request
         /// transmitter; settings ADDR: send "SettingsAssigned"; out ADDR / in ADDR: leave or come
         /// back into range (in also switches a shut-down transmitter on); list.
         /// </summary>
@@ -377,9 +377,7 @@ namespace BgApiDongleSimulator
                         return;
                     case "value":
                         if (t == null) break;
-                        if (words.Length > 2)
-                            t.MeasuredValue = words[2].Replace("\\r", "\r").Replace("\\n", "\n");
-                        Indicate(t, t.MeasuredValue);
+                        Indicate(t, words.Length > 2 ? words[2].Replace("\\r", "\r").Replace("\\n", "\n") : t.MeasuredValue);
                         return;
                     case "settings":
                         if (t == null) break;

@@ -75,7 +75,7 @@ namespace Telvatec.Tests
             _process.OutputDataReceived += (s, e) =>
             {
                 if (e.Data != null)
-                    lock (_lines) { _lines.Add(e.Data); File.AppendAllText("/tmp/standin.log", e.Data + "\n"); }
+                    lock (_lines) _lines.Add(e.Data);
             };
             _process.Start();
             _process.BeginOutputReadLine();
