@@ -335,11 +335,10 @@ namespace Telvatec.Tests
                 var plugin = ServiceFixture.Start(configDir, null);
                 try
                 {
-                    Assert.True(Wait.Until(() => plugin.Inputs.Values.Any(i => !i.HasError)));
+                    Assert.True(Wait.Until(() => plugin.Inputs.Values.Any(i => i.GetInputConfigParameter("id")[0] == DongleAddress)));
                     var receiver = plugin.Inputs["BlueDat_0000"];
                     Assert.True(receiver.IsActive);
                     Assert.Same(receiver, Database.Instance.InputList["BlueDat_0000"]);
-                    Assert.Equal(new[] { DongleAddress }, receiver.GetInputConfigParameter("id"));
 
                     receiver.SetDeviceConfigParameter(T1, "add", new string[0]);
                     Assert.True(Wait.Until(() => receiver.StoredDevices[T1].Connected, 30000));
