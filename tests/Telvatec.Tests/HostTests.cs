@@ -118,6 +118,32 @@ namespace Telvatec.Tests
         }
 
         [Fact]
+        public void C1_WithoutAUsableConfigTheCsvFallbackIsUsed()
+        {
+            // A folder where the config file belongs makes its export fail in the example host;
+            // the exported file comes back on the next start.
+            var configPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TELVATEC GmbH", "Common", "Logging", "BlueDatExample.config");
+            var csvFolder = Path.Combine(Path.GetTempPath(), "TELVATEC GmbH", "Logs");
+            if (File.Exists(configPath))
+                File.Delete(configPath);
+            Directory.CreateDirectory(configPath);
+            try
+            {
+                var start = DateTime.Now;
+                var host = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                    "\"" + StandIn.Root + "/examples/BlueDatExample/bin/Debug/net48/BlueDatExample.exe\"") { UseShellExecute = false, RedirectStandardInput = true });
+                host.StandardInput.WriteLine("quit");
+                Assert.True(host.WaitForExit(30000));
+                Assert.Contains(Directory.GetFiles(csvFolder, "*.csv"), f => File.GetLastWriteTime(f) >= start.AddSeconds(-1)
+                    && Encoding.Unicode.GetString(File.ReadAllBytes(f)).Contains("Telvatec.Mdm.Interface.Database"));
+            }
+            finally
+            {
+                Directory.Delete(configPath);
+            }
+        }
+
+        [Fact]
         public void OrderedDictionaryKeepsInsertionOrder()
         {
             var dictionary = new OrderedDictionary<string, int>(StringComparer.OrdinalIgnoreCase) { { "c", 1 }, { "a", 2 }, { "b", 3 } };
