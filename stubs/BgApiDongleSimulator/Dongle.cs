@@ -21,6 +21,8 @@ namespace BgApiDongleSimulator
         private readonly byte[] _address = { 0xD0, 0x00, 0x00, 0x80, 0x07, 0x00 };
         private bool _discovering;
         private Transmitter _pendingConnect;
+        // Stands for a connect to an address that no transmitter has: it never completes.
+        private readonly Transmitter _unknown = new Transmitter(new[] { "000000000000", "measurement", "-", "-", "-", "0", "-" }) { InRange = false };
 
         public readonly List<Transmitter> Transmitters = new List<Transmitter>();
 
@@ -35,7 +37,7 @@ namespace BgApiDongleSimulator
                 if (columns.Length == 0 || columns[0].StartsWith("#"))
                     continue;
                 if (columns[0].Equals("dongle", StringComparison.OrdinalIgnoreCase))
-                    _address = new Transmitter(new[] { columns[1], "request", "-", "-", "-", "0", "-" }).Address;
+                    _address = Transmitter.ParseAddress(columns[1]);
                 else
                     Transmitters.Add(new Transmitter(columns));
             }
@@ -207,14 +209,12 @@ namespace BgApiDongleSimulator
 
         private void ConnectDirect(byte[] address)
         {
-            var handle = Enumerable.Range(0, 8).First(h => Transmitters.All(t => t.Connection != h));
             var busy = _pendingConnect != null;
-            Respond(6, 3, busy ? WrongState : Success, (byte)handle);
+            Respond(6, 3, busy ? WrongState : Success, (byte)FreeHandle());
             if (busy)
                 return;
             _discovering = false;
-            _pendingConnect = Transmitters.FirstOrDefault(t => t.Address.SequenceEqual(address))
-                              ?? new Transmitter(new[] { string.Concat(address.Reverse().Select(b => b.ToString("X2"))), "measurement", "-", "-", "-", "0", "-" }) { InRange = false };
+            _pendingConnect = Transmitters.FirstOrDefault(t => t.Address.SequenceEqual(address)) ?? _unknown;
             TryConnect();
         }
 
@@ -227,10 +227,15 @@ namespace BgApiDongleSimulator
             if (t == null || !t.On || !t.InRange || t.Connection >= 0)
                 return;
             _pendingConnect = null;
-            t.Connection = Enumerable.Range(0, 8).First(h => Transmitters.All(x => x.Connection != h));
+            t.Connection = FreeHandle();
             Console.WriteLine("{0} connected ({1})", t.Serial, t.Connection);
             // flags 0x05: connected, connection completed
             Event(3, 0, (byte)t.Connection, (byte)0x05, t.Address, (byte)0, (ushort)0x0020, (ushort)0x01A4, (ushort)0x0032, (byte)0xFF);
+        }
+
+        private int FreeHandle()
+        {
+            return Enumerable.Range(0, 8).First(h => Transmitters.All(t => t.Connection != h));
         }
 
         private void Disconnect(Transmitter t, ushort reason)

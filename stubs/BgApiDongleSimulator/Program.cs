@@ -70,7 +70,7 @@ namespace BgApiDongleSimulator
         public Transmitter(string[] columns)
         {
             Serial = columns[0].ToUpperInvariant();
-            Address = Enumerable.Range(0, 6).Select(i => Convert.ToByte(Serial.Substring(10 - 2 * i, 2), 16)).ToArray();
+            Address = ParseAddress(Serial);
             IsRequest = columns[1].Equals("request", StringComparison.OrdinalIgnoreCase);
             MeasuredValue = columns[6];
             var text = new Func<string, byte[]>(Encoding.UTF8.GetBytes);
@@ -105,6 +105,14 @@ namespace BgApiDongleSimulator
             AddCharacteristic("RequestData", new byte[] { 0x4c, 0x58, 0xbf, 0x95, 0xbf, 0xaf, 0x44, 0x13, 0x92, 0x4d, 0x50, 0x43, 0x56, 0xa9, 0x0e, 0x6e }, new byte[0]);
             AddCharacteristic("AcknowledgeData", new byte[] { 0xfc, 0x29, 0x51, 0xd8, 0x4d, 0x90, 0x4c, 0x2d, 0xa3, 0xfc, 0x2b, 0x26, 0xc3, 0xc9, 0xe9, 0x2d }, new byte[0]);
             AddCharacteristic("WriteData", new byte[] { 0xf1, 0xe0, 0x5f, 0x0e, 0xe2, 0x34, 0x4e, 0x5d, 0xb1, 0x04, 0x6b, 0xf6, 0x42, 0x80, 0xc2, 0xf7 }, new byte[0]);
+        }
+
+        /// <summary>
+        /// 12 hex digits, most significant first, to the bytes as on the air.
+        /// </summary>
+        public static byte[] ParseAddress(string text)
+        {
+            return Enumerable.Range(0, 6).Select(i => Convert.ToByte(text.Substring(10 - 2 * i, 2), 16)).ToArray();
         }
 
         private ushort NextHandle
