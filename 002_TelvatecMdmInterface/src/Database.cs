@@ -387,25 +387,25 @@ namespace Telvatec.Mdm.Interface
             // The fallbacks only cover a null array or an empty one. A missing key still throws
             // KeyNotFoundException, and the constructor guarantees the key exists.
             get => bool.Parse(ParameterList["AutoDisableDevices"]?.FirstOrDefault() ?? "False");
-            set => ParameterList["AutoDisableDevices"] = new string[] { value.ToString() };}
+            set { lock (_saveSettingsLock) ParameterList["AutoDisableDevices"] = new string[] { value.ToString() }; }}
 
         public int AutoDisableDevicesTimeout
         {
             // The fallback here is 60, while the constructor default is 30.
             get => int.Parse(ParameterList["AutoDisableDevicesTimeout"]?.FirstOrDefault() ?? "60");
-            set => ParameterList["AutoDisableDevicesTimeout"] = new string[] { value.ToString() };
+            set { lock (_saveSettingsLock) ParameterList["AutoDisableDevicesTimeout"] = new string[] { value.ToString() }; }
         }
 
         public bool AutoDisableDevicesOnLock
         {
             get => bool.Parse(ParameterList["AutoDisableDevicesOnLock"]?.FirstOrDefault() ?? "False");
-            set => ParameterList["AutoDisableDevicesOnLock"] = new string[] { value.ToString() };
+            set { lock (_saveSettingsLock) ParameterList["AutoDisableDevicesOnLock"] = new string[] { value.ToString() }; }
         }
 
         public bool AutoDisableDevicesOnLogOff
         {
             get => bool.Parse(ParameterList["AutoDisableDevicesOnLogOff"]?.FirstOrDefault() ?? "False");
-            set => ParameterList["AutoDisableDevicesOnLogOff"] = new string[] { value.ToString() };
+            set { lock (_saveSettingsLock) ParameterList["AutoDisableDevicesOnLogOff"] = new string[] { value.ToString() }; }
         }
 
     }

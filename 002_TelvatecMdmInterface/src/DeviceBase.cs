@@ -46,8 +46,8 @@ namespace Telvatec.Mdm.Interface
                 if (value == _connected) return;
                 _connected = value;
                 // The event is raised on a worker task so the caller setting Connected is not
-                // blocked by the listeners.
-                Task.Factory.StartNew(() => FireDeviceConfigUpdatedEvent("CONNECTED", new string[] { _connected.ToString() }));
+                // blocked by the listeners; it carries the value of this change.
+                Task.Factory.StartNew(() => FireDeviceConfigUpdatedEvent("CONNECTED", new string[] { value.ToString() }));
             }
         }
 

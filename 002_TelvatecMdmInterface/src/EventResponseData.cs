@@ -118,7 +118,7 @@ namespace Telvatec.Mdm.Interface
         /// <param name="deviceBase">Sender Device</param>
         /// <exception cref="ArgumentNullException">keine Parameter dürfen null sein.</exception>
         /// <exception cref="ArgumentException">sender und serialnumber dürfen nicht empty sein.</exception>
-        public EventResponseData(string sender, responseMode answer, bool requestData, MeasurementDevice deviceBase) : this(sender, deviceBase.SerialNumber, answer, requestData)
+        public EventResponseData(string sender, responseMode answer, bool requestData, MeasurementDevice deviceBase) : this(sender, deviceBase?.SerialNumber, answer, requestData)
         {
             if (deviceBase != null)
             {
@@ -139,7 +139,7 @@ namespace Telvatec.Mdm.Interface
         /// <param name="deviceBase">Sender Device</param>
         /// <exception cref="ArgumentNullException">keine Parameter dürfen null sein.</exception>
         /// <exception cref="ArgumentException">sender und serialnumber dürfen nicht empty sein.</exception>
-        public EventResponseData(EventResponseData e, MeasurementDevice deviceBase):this(e.Sender, deviceBase.SerialNumber, e.Answer, e.RequestData)
+        public EventResponseData(EventResponseData e, MeasurementDevice deviceBase):this(e?.Sender, deviceBase?.SerialNumber, e?.Answer ?? responseMode.None, e?.RequestData ?? false)
         {
             // Sender, Answer and RequestData are copied from e, and the serial number comes from
             // deviceBase. Command is not copied and ends up as an empty string.

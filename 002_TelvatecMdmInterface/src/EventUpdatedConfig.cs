@@ -20,13 +20,13 @@ namespace Telvatec.Mdm.Interface
         // Constructor
         public EventUpdatedConfig(string id, string parameter)
         {
-            _logger.Trace("EventUpdatedConfig Construktor(ID: {0}, Parameter : {1})", Id, parameter);
+            _logger.Trace("EventUpdatedConfig Construktor(ID: {0}, Parameter : {1})", id, parameter);
 
             if (id != null && parameter != null)
             {
                 if (id.Equals(string.Empty) || parameter.Equals(string.Empty))
                 {                   
-                    _logger.Error("EventUpdatedConfig Argument Exception(ID: {0}, Parameter : {1})", Id, parameter);
+                    _logger.Error("EventUpdatedConfig Argument Exception(ID: {0}, Parameter : {1})", id, parameter);
                     throw new ArgumentException();
                 }
 
@@ -40,7 +40,7 @@ namespace Telvatec.Mdm.Interface
             }
             else
             {
-                _logger.Error("EventUpdatedConfig Null Exception(ID: {0}, Parameter : {1})", Id, parameter);
+                _logger.Error("EventUpdatedConfig Null Exception(ID: {0}, Parameter : {1})", id, parameter);
                 throw new ArgumentNullException();
 
             }

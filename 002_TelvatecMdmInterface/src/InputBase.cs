@@ -795,10 +795,11 @@ namespace Telvatec.Mdm.Interface
             }
 
 
-            // update parameterlist
-            if (this.parameterList.ContainsKey(parameter))
+            // update parameterlist; the parameters above are stored by their setters, and hasError
+            // is only set by the plugin. The list keeps a copy of the caller's array.
+            if (!found && this.parameterList.ContainsKey(parameter) && !parameter.Equals("hasError", StringComparison.OrdinalIgnoreCase))
             {
-                this.parameterList[parameter] = value;
+                this.parameterList[parameter] = (string[])value.Clone();
                 found = true;
             }
 

@@ -86,13 +86,13 @@ namespace Telvatec.Mdm.Interface
                 }
                 else
                 {
-                    _logger.Error("OutputBase Construktor Argument Exception(ID:{1})", id);
+                    _logger.Error("OutputBase Construktor Argument Exception(ID:{0})", id);
                     throw new ArgumentException("id");
                 }
             }
             else
             {
-                _logger.Error("OutputBase Construktor Null Exception(ID:{1})", id);
+                _logger.Error("OutputBase Construktor Null Exception(ID:{0})", id);
                 throw new ArgumentNullException("id");
             }
         }
@@ -501,11 +501,12 @@ namespace Telvatec.Mdm.Interface
                         configValueSet = false;
                     }
 
-                    // Any parameter already in the list is overwritten with the caller's array as
-                    // is, including the base parameters just applied above.
-                    if (parameterList.ContainsKey(parameter))
+                    // The base parameters above are stored by their setters, and hasError is only
+                    // set by the derived class; any other parameter already in the list takes a
+                    // copy of the caller's array.
+                    if (!configValueSet && parameterList.ContainsKey(parameter) && !parameter.Equals("hasError", StringComparison.OrdinalIgnoreCase))
                     {
-                        parameterList[parameter] = value;
+                        parameterList[parameter] = (string[])value.Clone();
                         configValueSet = true;
                     }
 

@@ -90,10 +90,19 @@ namespace Telvatec.Mdm.Plugins
                         case CharacteristicType.HEX:
                             // HEX characteristics are exchanged with the host as Base64 text,
                             // matching the Base64 encoding used when they are read.
-                            data = Convert.FromBase64String(value);
+                            try
+                            {
+                                data = Convert.FromBase64String(value);
+                            }
+                            catch (FormatException)
+                            {
+                                goto default;
+                            }
                             break;
                         case CharacteristicType.INT:
-                            int tempInt = Convert.ToInt32(value);
+                            int tempInt;
+                            if (!Int32.TryParse(value, out tempInt))
+                                goto default;
                             // Values up to 32767 go out as two bytes, larger ones as four bytes,
                             // so the byte count depends on the value. Negative values also fall
                             // into the two-byte branch and are truncated to Int16.
@@ -139,6 +148,7 @@ namespace Telvatec.Mdm.Plugins
                     else
                     {
                         _logger.Warn("Cannot write to characteristic. Timeout Wait Handle is not set!");
+                        ParentClass.InputBase.FireupdatedDeviceConfigDataEvent(ParentClass.Seriennummer, Name, ParentClass.parameterList[Name]);
                         return false;
                     }
                 }

@@ -76,14 +76,14 @@ namespace Telvatec.Mdm.Plugins
 
         /// <summary>
         /// Expects hex text with the most significant byte first and returns the bytes least
-        /// significant first. For example, "1A2B" gives { 0x2B, 0x1A }. A trailing odd character is
-        /// never read, and a non-hex pair throws.
+        /// significant first. For example, "1A2B" gives { 0x2B, 0x1A }. With an odd length the
+        /// leading character is never read, and a non-hex pair throws.
         /// </summary>
         public static byte[] HexStringToByteArray(string hex)
         {
             int NumberChars = hex.Length;
             byte[] bytes = new byte[NumberChars / 2];
-            for (int i = 0; i < NumberChars; i += 2)
+            for (int i = 0; i + 1 < NumberChars; i += 2)
             {
                  bytes[i/2] = Convert.ToByte(hex.Substring(NumberChars-2 - i, 2), 16);
             }
@@ -112,9 +112,9 @@ namespace Telvatec.Mdm.Plugins
 
         public static bool ContainsSqeuence(byte[] toSearch, byte[] toFind)
         {
-            // The strict "<" skips the window that ends on the last byte. With a 4-byte array and
-            // a 2-byte pattern, only offsets 0 and 1 are checked.
-            for (int i = 0; i + toFind.Length < toSearch.Length; i++)
+            // Every window is checked, up to the one that ends on the last byte. With a 4-byte
+            // array and a 2-byte pattern, offsets 0 to 2 are checked.
+            for (int i = 0; i + toFind.Length <= toSearch.Length; i++)
             {
                 bool match = true;
                 for (int j = 0; j < toFind.Length; j++)

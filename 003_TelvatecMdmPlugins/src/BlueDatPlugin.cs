@@ -98,9 +98,13 @@ namespace Telvatec.Mdm.Plugins
             _loaded = false;
             _findUSBDongleTimer.Enabled = false;
             _logger.Trace("BlueDatPlugin UnloadPlugin");
-            foreach (var input in _inputs.Values)
+            // FindReceiver adds inputs on the timer thread under this lock.
+            lock (_findReceiverLock)
             {
-                ((InputBase)input).ShutDownInput();
+                foreach (var input in _inputs.Values)
+                {
+                    ((InputBase)input).ShutDownInput();
+                }
             }
         }
 
@@ -149,8 +153,10 @@ namespace Telvatec.Mdm.Plugins
                 _logger.Trace("BlueDatPlugin SaveReceivers");
                 // Only receivers with at least one stored device are written. A dongle that was
                 // seen but never paired is not saved and gets a new ID on the next run. Every
-                // input is cast to BlueDatReceiver for the MAC address.
-                XDocument xmlDoc = new XDocument(
+                // input is cast to BlueDatReceiver for the MAC address. FindReceiver adds inputs
+                // on the timer thread under the same lock.
+                XDocument xmlDoc;
+                lock (_findReceiverLock) xmlDoc = new XDocument(
                     new XDeclaration("1.1", "ISO-8859-1", "yes"),
                     new XElement("receivers",
                         from receiver in _inputs.Values
@@ -233,7 +239,7 @@ namespace Telvatec.Mdm.Plugins
                 {
                     // Clearing happens inside the try, so a file that cannot be parsed leaves
                     // _inputs empty.
-                    _inputs.Clear();
+                    lock (_findReceiverLock) _inputs.Clear();
                     foreach (XElement receiverElement in XDocument.Load(_settingsFile).Descendants("receiver"))
                     {
                         try
@@ -507,7 +513,7 @@ namespace Telvatec.Mdm.Plugins
                                 // is missing, the bool cast throws after the Add, so the receiver
                                 // stays in _inputs with its default IsActive and a warning is
                                 // logged.
-                                _inputs.Add(receiver.Id, receiver);
+                                lock (_findReceiverLock) _inputs.Add(receiver.Id, receiver);
                                 receiver.IsActive = (bool)receiverElement.Attribute("isActive");
                             }
                             else
@@ -526,7 +532,7 @@ namespace Telvatec.Mdm.Plugins
                     _logger.WarningException(exception, "blue-DAT failed to load settingsFile: {0}", _settingsFile);
                 }
             }
-            UpdatedInputs(this,new EventArgs());
+            UpdatedInputs?.Invoke(this,new EventArgs());
         }
 
         public event EventHandler UpdatedInputs;
@@ -631,8 +637,10 @@ namespace Telvatec.Mdm.Plugins
                             {
                                 _logger.WarningException(x, "Cannot read adress from receiver");
                             }
-
-                            progApp.Close();
+                            finally
+                            {
+                                progApp.Close();
+                            }
 
                             BlueDatReceiver bleDevice = null;
                             // Address mode binds the dongle to the receiver with the same MAC

@@ -106,6 +106,10 @@ namespace Telvatec.Mdm.Plugins
         /// </summary>
         private bool _isProcessingGapResponse;
         private bool _isInitialized;
+        /// <summary>
+        /// Re-initialisations since the last successful discover. StartDiscover gives up after five.
+        /// </summary>
+        private int _discoverRestarts;
 
         public BlueDatReceiver(IInputPlugin input, string id)
             : base(input, id, true)
@@ -182,7 +186,7 @@ namespace Telvatec.Mdm.Plugins
 
             HasError = true;
             NewDevices.Clear();
-            _ignoreAdresses.Clear();
+            lock (_ignoreAdresses) _ignoreAdresses.Clear();
             _testforUSBDongleTimer.Enabled = false;
 
             foreach (var item in StoredDevices.Values)
@@ -391,6 +395,9 @@ namespace Telvatec.Mdm.Plugins
                     }
 
                     StartDiscover();//das direkt aufrufen sonst ist die Wartezeit zu lange
+                    // StartDiscover gave up and shut the input down.
+                    if (!_isInitialized)
+                        return;
 
                     // The hello probe starts only after a successful open and discover.
                     _testforUSBDongleTimer.Enabled = true;
@@ -462,15 +469,18 @@ namespace Telvatec.Mdm.Plugins
 
                 // The queue does not age while a new-device connect is pending, so an address
                 // cannot be released in the middle of an attempt.
-                if (!_isConnectingNewDevice && _ignoreAdresses.Count > 0)
+                lock (_ignoreAdresses)
                 {
-                    if (_ignoreAdressMultiplier == 0)
+                    if (!_isConnectingNewDevice && _ignoreAdresses.Count > 0)
                     {
-                        string ignoreAdress = _ignoreAdresses.Dequeue();
-                        _logger.Debug("Remove from ignore: {0}", ignoreAdress);
+                        if (_ignoreAdressMultiplier == 0)
+                        {
+                            string ignoreAdress = _ignoreAdresses.Dequeue();
+                            _logger.Debug("Remove from ignore: {0}", ignoreAdress);
+                        }
+                        else
+                            _ignoreAdressMultiplier--;
                     }
-                    else
-                        _ignoreAdressMultiplier--;
                 }
             }
         }
@@ -482,7 +492,9 @@ namespace Telvatec.Mdm.Plugins
         /// <summary>
         /// A discover result other than 0 ends the GAP procedure and retries, up to five attempts
         /// (tries 0 to 4). After that the whole input is shut down and re-initialised, which opens
-        /// the dongle and calls StartDiscover again.
+        /// the dongle and calls StartDiscover again. After five re-initialisations without a
+        /// successful discover the input stays shut down with HasError set, and the plugin's
+        /// dongle search initialises it again.
         /// </summary>
         private void StartDiscover(int startDiscoverTries)
         {
@@ -501,6 +513,8 @@ namespace Telvatec.Mdm.Plugins
                         BgDongle.ble_cmd_gap_end_procedure();
                         StartDiscover(startDiscoverTries + 1);
                     }
+                    else
+                        _discoverRestarts = 0;
                 }
                 catch (Exception e)
                 {
@@ -508,14 +522,20 @@ namespace Telvatec.Mdm.Plugins
                     // of retrying.
                     _logger.ErrorException(e, "Failure on set discovermode after connect"); //check for invalid port (reopen)
                     ShutDownInput();
-                    InitializeInput();
+                    if (++_discoverRestarts <= 5)
+                        InitializeInput();
+                    else
+                        HasError = true;
                 }
             }
             else
             {
                 _logger.Error("Failure on set discovermode after {0} tries to connect", startDiscoverTries);
                 ShutDownInput();
-                InitializeInput();
+                if (++_discoverRestarts <= 5)
+                    InitializeInput();
+                else
+                    HasError = true;
             }
         }
 
@@ -555,7 +575,7 @@ namespace Telvatec.Mdm.Plugins
                                 // Ignoring the address keeps search mode from reconnecting to the
                                 // same unresponsive device straight away.
                                 _ignoreAdressMultiplier = 1;
-                                _ignoreAdresses.Enqueue(tempDevice.SerialNumber);
+                                lock (_ignoreAdresses) _ignoreAdresses.Enqueue(tempDevice.SerialNumber);
                                 break;
                             }
                         }
@@ -795,8 +815,11 @@ namespace Telvatec.Mdm.Plugins
                             // The service was found, so the connect is complete. The timeout is
                             // stopped, characteristic discovery is started and scanning resumes.
                             case BleDeviceStateEnum.FOUNDELIASSERVICE:
-                                _connectTimeoutTimer.Enabled = false;
-                                _isConnectingNewDevice = false;
+                                lock (_lockConnecting)
+                                {
+                                    _connectTimeoutTimer.Enabled = false;
+                                    _isConnectingNewDevice = false;
+                                }
 
                                 device.RefreshCharacteristicHandles();
                                 StartDiscover(); //resume discovering
@@ -807,7 +830,7 @@ namespace Telvatec.Mdm.Plugins
                             case BleDeviceStateEnum.FINDINGSERVICE:
                                 _logger.Info("Found Device without TELVATEC measurementservice");
                                 _ignoreAdressMultiplier = 1;
-                                _ignoreAdresses.Enqueue(device.SerialNumber);
+                                lock (_ignoreAdresses) _ignoreAdresses.Enqueue(device.SerialNumber);
                                 _logger.Debug("Added to ignore: {0}", device.SerialNumber);
                                 try
                                 {

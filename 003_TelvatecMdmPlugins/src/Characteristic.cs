@@ -154,10 +154,19 @@ namespace Telvatec.Mdm.Plugins
                         data = BitConverter.GetBytes(value.Equals("True", StringComparison.OrdinalIgnoreCase));
                         break;
                     case CharacteristicType.HEX:
-                        data = Convert.FromBase64String(value);
+                        try
+                        {
+                            data = Convert.FromBase64String(value);
+                        }
+                        catch (FormatException)
+                        {
+                            goto default;
+                        }
                         break;
                     case CharacteristicType.INT: // get Low Endian byte array
-                        int intValue = Convert.ToInt32(value);
+                        int intValue;
+                        if (!Int32.TryParse(value, out intValue))
+                            goto default;
                         // Values up to 32767, negative ones included, are sent as two
                         // little-endian bytes, larger ones as four. For example 100 becomes {0x64,
                         // 0x00}.
@@ -174,8 +183,8 @@ namespace Telvatec.Mdm.Plugins
                         data = BlueDatHelper.StringToByteArray(value);
                         break;
                     default:
-                        // The config event with the old stored value tells listeners that the
-                        // write did not take effect.
+                        // Also reached for a value that does not convert. The config event with
+                        // the old stored value tells listeners that the write did not take effect.
                         _parentClass.InputBase.FireupdatedDeviceConfigDataEvent(_parentClass.SerialNumber, Name, _parameterList[Name]);
                         return false;
                 }
@@ -214,8 +223,8 @@ namespace Telvatec.Mdm.Plugins
                 }
                 else
                 {
-                    // Unlike the other failure paths, a timeout raises no config event.
                     _logger.Warn("Cannot write to characteristic. Timeout Wait Handle is not set!");
+                    _parentClass.InputBase.FireupdatedDeviceConfigDataEvent(_parentClass.SerialNumber, Name, _parameterList[Name]);
                     return false;
                 }
             }

@@ -155,6 +155,9 @@ namespace Telvatec.Tests
             _receiver.SetDeviceConfigParameter(R, "RequestedDevices", new[] { T1 });
             _f.Plugin.SavePluginSettings();
 
+            var unwatched = new BlueDatPlugin();
+            unwatched.LoadPluginSettings();
+            unwatched.UnloadPlugin();
             var loaded = new BlueDatPlugin();
             var announced = 0;
             loaded.UpdatedInputs += (s, e) => announced++;
@@ -180,6 +183,13 @@ namespace Telvatec.Tests
         }
 
         [Fact]
+        public void B1_RequestServiceAtTheEndOfTheAdvertisementIsFound()
+        {
+            var advertisement = new byte[] { 0x02, 0x01, 0x06, 0x11, 0x07, 0xFC, 0xEA, 0x1D, 0x6D, 0x6E, 0xB6, 0xC8, 0x82, 0x6C, 0x47, 0x4C, 0x97, 0x2E, 0x6C, 0xC5, 0x0D };
+            Assert.True(BlueDatHelper.ContainsSqeuence(advertisement, advertisement.Skip(5).ToArray()));
+        }
+
+        [Fact]
         public void B3_ChangeIsSavedTwoSecondsLater()
         {
             var file = _f.ConfigDir + "plugins/blue-DAT-Config.xml";
@@ -199,6 +209,8 @@ namespace Telvatec.Tests
             Assert.Contains(_receiver.GetDeviceList("stored"), d => d.SerialNumber == T1 && d.DeviceType == "TYPE01");
             Assert.Empty(_receiver.GetDeviceList("new"));
             Assert.Throws<InvalidConfigParameterException>(() => _receiver.SetInputConfigParameter("NoSuchParameter", new[] { "1" }));
+            Assert.Throws<InvalidConfigParameterException>(() => _receiver.SetInputConfigParameter("hasError", new[] { "True" }));
+            Assert.Equal(new[] { "False" }, _receiver.GetInputConfigParameter("hasError"));
             Assert.Throws<InvalidValueException>(() => _receiver.SetInputConfigParameter("isActive", new[] { "maybe" }));
             Assert.Throws<InvalidValueException>(() => _receiver.SetInputConfigParameter("Request", new[] { "4" }));
             Assert.Throws<InvalidConfigParameterException>(() => _receiver.GetDeviceList("all"));
@@ -284,6 +296,9 @@ namespace Telvatec.Tests
                 Assert.True(_f.Dongle.WaitPrinted(T1 + " ACK LED 2", mark));
                 Assert.Throws<InvalidValueException>(() => _f.Output.SetOutputConfigParameter("AutoResponse", new[] { "PURPLE" }));
                 Assert.Throws<InvalidConfigParameterException>(() => _f.Output.SetOutputConfigParameter("NoSuchParameter", new[] { "1" }));
+                Assert.Throws<InvalidConfigParameterException>(() => _f.Output.SetOutputConfigParameter("hasError", new[] { "True" }));
+                _f.Output.SetOutputConfigParameter("AutoResponse", new[] { "2" });
+                Assert.Equal(new[] { "RED" }, _f.Output.GetOutputConfigParameter("AutoResponse"));
 
                 Database.Instance.OnlyRequestedMeasurements = true;
                 mark = _f.Dongle.Mark();
