@@ -477,8 +477,8 @@ namespace Telvatec.Mdm.Interface
                         {
                             AutoResponseMode tempVal;
                             // Enum.TryParse here is case-sensitive and also accepts numeric
-                            // strings, so "2" becomes RED.
-                            if (Enum.TryParse(value[0], out tempVal))
+                            // strings, so "2" becomes RED; a number outside the enum is rejected.
+                            if (Enum.TryParse(value[0], out tempVal) && Enum.IsDefined(typeof(AutoResponseMode), tempVal))
                             {
                                 AutoResponse = tempVal;
                             }

@@ -295,6 +295,7 @@ namespace Telvatec.Tests
                 Assert.True(Wait.Until(() => _f.Output.Received.Contains(T1 + " routed")));
                 Assert.True(_f.Dongle.WaitPrinted(T1 + " ACK LED 2", mark));
                 Assert.Throws<InvalidValueException>(() => _f.Output.SetOutputConfigParameter("AutoResponse", new[] { "PURPLE" }));
+                Assert.Throws<InvalidValueException>(() => _f.Output.SetOutputConfigParameter("AutoResponse", new[] { "7" }));
                 Assert.Throws<InvalidConfigParameterException>(() => _f.Output.SetOutputConfigParameter("NoSuchParameter", new[] { "1" }));
                 Assert.Throws<InvalidConfigParameterException>(() => _f.Output.SetOutputConfigParameter("hasError", new[] { "True" }));
                 _f.Output.SetOutputConfigParameter("AutoResponse", new[] { "2" });
